@@ -23,6 +23,7 @@ public class JobTests : IDisposable
         info.ArgumentList.Add(Path.Combine(Root, "stubs", "run.sh"));
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["HOME"] = Path.Combine(dir, "home"); info.Environment["ADSK_3DSMAX_APPDATA_DIR"] = Profile; info.Environment["TMPDIR"] = dir;
+        info.Environment["DOTNET_CLI_HOME"] = Environment.GetEnvironmentVariable("DOTNET_CLI_HOME") ?? Environment.GetEnvironmentVariable("HOME"); // where run.sh builds, dotnet keeps its own home
         return Process.Start(info);
     }
     static int Exit(Process process) {
