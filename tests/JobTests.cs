@@ -37,9 +37,9 @@ public class JobTests : IDisposable
         using (var process = Process.Start(info)) { string output = process.StandardOutput.ReadToEnd().Trim(); process.WaitForExit(); return output; }
     }
     static JsonElement Json(string file) { return JsonDocument.Parse(File.ReadAllText(file)).RootElement; }
-    void AssertHooks() {
-        Assert.All(Hooks, hook => Assert.Contains(Library + "/app/pelrarix_bootstrap.py", File.ReadAllText(hook)));
-        Assert.True(File.Exists(Path.Combine(Library, "app", "pelrarix_bootstrap.py")));
+    void AssertHooks(string library) {
+        Assert.All(Hooks, hook => Assert.Contains(library + "/app/pelrarix_bootstrap.py", File.ReadAllText(hook)));
+        Assert.True(File.Exists(Path.Combine(library, "app", "pelrarix_bootstrap.py")));
     }
     void Answer(int dialogs) {
         for (int i = 0; i < dialogs; i++) { Assert.NotEqual("", X("search", "--sync", "--name", "Tiles$")); Thread.Sleep(1500); X("key", "Return"); Thread.Sleep(500); }
@@ -62,14 +62,13 @@ public class JobTests : IDisposable
             Answer(1);
             Assert.Equal(0, Exit(setup));
         } finally { if (!setup.HasExited) setup.Kill(true); }
-        Assert.All(Hooks, hook => Assert.Contains("/PelraRix_Library/app/pelrarix_bootstrap.py", File.ReadAllText(hook)));
-        Assert.True(File.Exists(Path.Combine(dir, "home", "PelraRix_Library", "app", "pelrarix_bootstrap.py")));
+        AssertHooks(Path.Combine(dir, "home", "PelraRix_Library"));
     }
 
     [Fact]
     public void InstallVersionsInstallsBothDetectedYears() {
         Assert.Equal(0, Run("/install-versions", Library, "2025,2026"));
-        AssertHooks();
+        AssertHooks(Library);
         var targets = Json(Path.Combine(Library, "installation.json")).GetProperty("targets").EnumerateArray();
         Assert.Equal(new[] { 2026, 2025 }, targets.Select(t => t.GetProperty("year").GetInt32()));
         Assert.Contains(Library, File.ReadAllText(Registration));
@@ -78,7 +77,7 @@ public class JobTests : IDisposable
     [Fact]
     public void InstallWritesHooksIntoOneProfile() {
         Assert.Equal(0, Run("/install", Library, Path.Combine(Root, "stubs", "bin", "2026"), Profile));
-        AssertHooks();
+        AssertHooks(Library);
     }
 
     [Fact]
@@ -107,7 +106,7 @@ public class JobTests : IDisposable
         Assert.Equal(0, Run("/apply-update", UpdateRequest("1.5.4"), status));
         Assert.Equal("Complete", Json(status).GetProperty("stage").GetString());
         Assert.True(Json(status).GetProperty("ok").GetBoolean());
-        AssertHooks();
+        AssertHooks(Library);
     }
 
     [Fact]
