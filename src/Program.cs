@@ -604,7 +604,7 @@ internal class Setup
             catch (Exception e) { MessageBox.Show(e.Message, Title); return 1; }
         }
         var form = new Form {
-            Text = Title + " · " + T("setup") + " 1.5.4", ClientSize = new Size(760, 660), StartPosition=FormStartPosition.CenterScreen, Font=new Font("Segoe UI",10f),
+            Text = Title + " · " + T("setup") + " " + Version, ClientSize = new Size(760, 660), StartPosition=FormStartPosition.CenterScreen, Font=new Font("Segoe UI",10f),
             BackColor=Color.FromArgb(248,249,250), ForeColor=Color.FromArgb(29,32,36), FormBorderStyle=FormBorderStyle.FixedDialog, MaximizeBox=false
         };
         var layout = new TableLayoutPanel{Dock=DockStyle.Fill, Padding=new Padding(24), ColumnCount=2, RowCount=10}; form.Controls.Add(layout);
@@ -661,7 +661,7 @@ internal class Setup
             rows.ResumeLayout(); updateSelection();
         };
         refresh.Click += delegate { scan(); }; scan();
-        languages.SelectedIndexChanged += delegate { Language=languages.SelectedIndex; form.Text=Title+" · "+T("setup")+" 1.5.4"; foreach(var a in localize) a(); };
+        languages.SelectedIndexChanged += delegate { Language=languages.SelectedIndex; form.Text=Title+" · "+T("setup")+" "+Version; foreach(var a in localize) a(); };
         install.Click += async delegate {
             string dest = destination.Text; var targets = choices.Where(c => c.Enabled && c.Checked).Select(c => (MaxTarget)c.Tag).ToArray();
             layout.Enabled = false; form.ControlBox = false; install.Text = T("installing");
