@@ -31,7 +31,7 @@ public class JobTests : IDisposable
         return process.ExitCode;
     }
     int Run(params string[] args) { return Exit(Start(args)); }
-    static string X(params string[] args) {
+    static string Xdotool(params string[] args) {
         var info = new ProcessStartInfo("timeout") { RedirectStandardOutput = true };
         info.ArgumentList.Add("60"); info.ArgumentList.Add("xdotool"); foreach (string arg in args) info.ArgumentList.Add(arg);
         using (var process = Process.Start(info)) { string output = process.StandardOutput.ReadToEnd().Trim(); process.WaitForExit(); return output; }
@@ -42,23 +42,23 @@ public class JobTests : IDisposable
         Assert.True(File.Exists(Path.Combine(library, "app", "pelrarix_bootstrap.py")));
     }
     void Answer(int dialogs) {
-        for (int i = 0; i < dialogs; i++) { Assert.NotEqual("", X("search", "--sync", "--name", "Tiles$")); Thread.Sleep(1500); X("key", "Return"); Thread.Sleep(500); }
+        for (int i = 0; i < dialogs; i++) { Assert.NotEqual("", Xdotool("search", "--sync", "--name", "Tiles$")); Thread.Sleep(1500); Xdotool("key", "Return"); Thread.Sleep(500); }
     }
 
     [Fact]
     public void WindowShowsVersionsSwitchesLanguageAndInstalls() {
         var setup = Start();
         try {
-            string window = X("search", "--sync", "--name", "Setup 1.5.4$");
+            string window = Xdotool("search", "--sync", "--name", "Setup 1.5.4$");
             Assert.NotEqual("", window);
             Thread.Sleep(1500);
-            Assert.NotEqual("", X("search", "--name", "^3ds Max 2026$"));
-            Assert.NotEqual("", X("search", "--name", "^3ds Max 2025$"));
-            Assert.NotEqual("", X("search", "--name", "^Tested$"));
-            X("mousemove", "--window", window, "650", "38", "click", "1"); Thread.Sleep(1000); X("key", "Down", "Return"); Thread.Sleep(1000);
-            Assert.Contains("Установка", X("getwindowname", window));
-            Assert.Equal("", X("search", "--name", "^Install$"));
-            X("mousemove", "--window", window, "380", "600", "click", "1");
+            Assert.NotEqual("", Xdotool("search", "--name", "^3ds Max 2026$"));
+            Assert.NotEqual("", Xdotool("search", "--name", "^3ds Max 2025$"));
+            Assert.NotEqual("", Xdotool("search", "--name", "^Tested$"));
+            Xdotool("mousemove", "--window", window, "650", "38", "click", "1"); Thread.Sleep(1000); Xdotool("key", "Down", "Return"); Thread.Sleep(1000);
+            Assert.Contains("Установка", Xdotool("getwindowname", window));
+            Assert.Equal("", Xdotool("search", "--name", "^Install$"));
+            Xdotool("mousemove", "--window", window, "380", "600", "click", "1");
             Answer(1);
             Assert.Equal(0, Exit(setup));
         } finally { if (!setup.HasExited) setup.Kill(true); }
